@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using Jaltelio.Common.CommonCore.Consts;
-using Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisConfig;
 using Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore;
 using Jaltelio.Common.Hardware.WaterMeter.Genesis.Registers;
 using Jaltelio.Common.Logic.SoftwareAccessHelper;
