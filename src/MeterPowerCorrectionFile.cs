@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore;
+using Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile.Properties;
 using Jaltelio.Common.Hardware.WaterMeter.Genesis.Registers;
 using Jaltelio.Common.Hardware.WaterMeter.Genesis.Registers.DataTypes;
 using Jaltelio.Common.Hardware.WaterMeter.WaterMeterCore;
@@ -145,7 +147,9 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
         }
 
         /// <summary>
-        /// Returns false when there is no image or no meter; an empty read counts as no image.
+        /// Fills FileContent with the image as text, one "label: value" item a field, in file order
+        /// under its section items. Returns false when there is no image or no meter; an empty read
+        /// counts as no image.
         /// </summary>
         private bool BuildStringListOfPowCorrFileContent()
         {
@@ -153,6 +157,49 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
             try
             {
                 byte[] fileBytes = _meterBinData;
+                T Value<T>(int index, int size) =>
+                    RegisterConverter.ByteArrayToValue<T>(fileBytes.Skip(index).Take(size).ToArray());
+                string Date(int index) => new TimeT { SecondsSince2000 = Value<uint>(index, TimeSize) }.DateTimeUtc
+                    .ToString("yyyy-MM-dd HH:mm:ss 'UTC'", CultureInfo.InvariantCulture);
+                string Version(int index) => $"0x{Value<uint>(index, FwVersionSize):X4}";
+                void Add(string label, object value) => FileContent.Add($"{label}: {value}");
+
+                FileContent.Clear();
+                FileContent.Add($"{Resources.StrPowCorrFileInfo}: {Value<ushort>(FileLengthIdx, FileLengthSize)} bytes, " +
+                                $"CRC 0x{Value<ushort>(FileCrcIdx, FileCrcSize):X4}");
+                FileContent.Add(Resources.StrPowCorrFactoryValues);
+                Add(Resources.StrPowCorrDateTime, Date(ProdDateTimeIdx));
+                Add(Resources.StrPowCorrTime_s, Value<uint>(ProdTimeIdx, TimeSize));
+                Add(Resources.StrPowCorrCharge_uAs, Value<ulong>(ProdChargeIdx, ChargeSize));
+                Add(Resources.StrPowCorrRadioSystemState, Value<byte>(ProdRadioStateIdx, RadioStateSize));
+                Add(Resources.StrPowCorrPulseAdapterInstallationState,
+                    Value<bool>(ProdPulseAdaptInstalledIdx, PulseAdaptInstalledSize));
+                Add(Resources.StrPowCorrPulseMode, Value<byte>(ProdPulseModeIdx, PulseModeSize));
+                Add(Resources.StrPowCorrPulseSequenceCounter, Value<byte>(ProdPulseSequenceCtrIdx, PulseSequenceCtrSize));
+                Add(Resources.StrPowCorrPulseEvenDistribution,
+                    Value<bool>(ProdPulseEvenDistributionIdx, PulseEvenDistributionSize));
+                Add(Resources.StrPowCorrInitialBatteryLoad_mAh, Value<ushort>(InitialBatteryLoadIdx, InitialBatteryLoadSize));
+                Add(Resources.StrPowCorrBatteryQuantity, Value<byte>(BatteryQuantityIdx, BatteryQuantitySize));
+                FileContent.Add(Resources.StrPowCorrActualValues);
+                Add(Resources.StrPowCorrOldFwVersion, Version(FieldFwVersionIdx));
+                Add(Resources.StrPowCorrDateTime, Date(FieldDateTimeIdx));
+                Add(Resources.StrPowCorrTime_s, Value<uint>(FieldTimeIdx, TimeSize));
+                Add(Resources.StrPowCorrCharge_uAs, Value<ulong>(FieldChargeIdx, ChargeSize));
+                Add(Resources.StrPowCorrRadioSystemState, Value<byte>(FieldRadioStateIdx, RadioStateSize));
+                Add(Resources.StrPowCorrPulseAdapterInstallationState,
+                    Value<bool>(FieldPulseAdaptInstalledIdx, PulseAdaptInstalledSize));
+                Add(Resources.StrPowCorrPulseMode, Value<byte>(FieldPulseModeIdx, PulseModeSize));
+                Add(Resources.StrPowCorrPulseSequenceCounter, Value<byte>(FieldPulseSequenceCtrIdx, PulseSequenceCtrSize));
+                Add(Resources.StrPowCorrPulseEvenDistribution,
+                    Value<bool>(FieldPulseEvenDistributionIdx, PulseEvenDistributionSize));
+                Add(Resources.StrPowCorrNewFwVersion, Version(RequiredFwVersionIdx));
+                FileContent.Add(Resources.StrPowCorrCalculation);
+                Add(Resources.StrPowCorrPulseReportLength, Value<uint>(CalcPulseReportLengthIdx, CalcPulseReportLengthSize));
+                Add(Resources.StrPowCorrPostProdTime_s, Value<uint>(CalcPostProdTimeIdx, TimeSize));
+                Add(Resources.StrPowCorrOverestimate_uAs, Value<ulong>(CalcOverestimatedChargeIdx, ChargeSize));
+                Add(Resources.StrPowCorrFixedEstimateCharge_uAs, Value<ulong>(CalcFixedEstimatedChargeIdx, ChargeSize));
+                Add(Resources.StrPowCorrOverestimateLimit_uAs, Value<ulong>(CalcMinimumChargeIdx, ChargeSize));
+                Add(Resources.StrPowCorrCorrectedCharge_uAs, Value<ulong>(CalcCorrectedChargeIdx, ChargeSize));
                 return true;
             }
             catch (Exception e)
