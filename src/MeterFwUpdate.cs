@@ -1133,7 +1133,6 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
             _genesisMeter.TransmitProtocol.SetDefaultResponseTimeout();
             _actualOperation = response ? Resources.StrMeterAppTriggerAccepted : Resources.StrMeterAppTriggerFailed;
             // The local app list is updated to the file versions without reading the meter back.
-            // The method returns true even when the trigger was refused.
             foreach (var meterApp in _genesisMeter.MeterAppListVersion)
             {
                 if (meterApp.Update)
@@ -1157,7 +1156,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
 
             _updatedMeterApps.Clear();
             CompareAllMeterAndFileApps(true);
-            return true;
+            return response;
         }
 
         public static string ConvertAppIdToString(uint appId)

@@ -110,7 +110,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.Stubs
             Log.Add(message);
         }
 
-        public bool WriteRegister<T>(string register, T value, bool logErrors = true, bool checkAck = true, int? retries = null)
+        public virtual bool WriteRegister<T>(string register, T value, bool logErrors = true, bool checkAck = true, int? retries = null)
         {
             var success = IsLoggedOn && Write(register, value, RegisterConverter.ValueToByteArray(value));
             if (!success && logErrors) WriteLog($"Write of {register} refused");
