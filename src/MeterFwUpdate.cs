@@ -342,13 +342,20 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
             bool isForProduction = true)
         {
             errorMsg = "";
-            // This method returns false on every path, even when the service responds.
             fwPackageFileId = default;
             try
             {
                 var strUrl = ServiceUrls.ListAllCordonelFwPackagesUrl();
                 var resp = LocalWebRequest.GetRequest(strUrl, timeout: 8000, out var status);
                 if (status != HttpStatusCode.OK || string.IsNullOrEmpty(resp)) return false;
+                var package = JsonConvert.DeserializeObject<List<Files.Fw.Package>>(resp)
+                    .FirstOrDefault(p => p.Version == fwVersion && (p.IsForProduction || !isForProduction));
+                if (package != null)
+                {
+                    fwPackageFileId = package.FileId;
+                    return true;
+                }
+                errorMsg = $"No firmware package {fwVersion}{(isForProduction ? " released for production" : "")} found";
             }
             catch (Exception e)
             {
