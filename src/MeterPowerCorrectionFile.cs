@@ -329,9 +329,9 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
                 CopyByteArray(_meterBinData, RegisterConverter.ValueToByteArray(FileSize), FileLengthSize,
                     FileLengthIdx);
 
-                // The checksum is computed only after every field and the length word are in
-                // place, so changing any byte after this line leaves the stored CRC stale.
-                var crc = Crc16Ccitt.CalculateReversedLsb8408(_meterBinData);
+                // The checksum covers the data after the header and is computed only after every
+                // field is in place, so changing any byte after this line leaves the stored CRC stale.
+                var crc = Crc16Ccitt.CalculateReversedLsb8408(_meterBinData.Skip(FileDataIdx).ToArray());
                 // write the crc16 into the file header
                 CopyByteArray(_meterBinData, RegisterConverter.ValueToByteArray(crc), FileCrcSize,
                     FileCrcIdx);

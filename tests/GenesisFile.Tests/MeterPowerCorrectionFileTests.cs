@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile;
 using Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile.Properties;
 using Jaltelio.Common.Hardware.WaterMeter.WaterMeterCore;
@@ -29,14 +28,17 @@ namespace GenesisFile.Tests
                 FixedEstimateTotalUsedCharge_uAs = 4000000004, MinimumTotalUsedCharge_uAs = 6000000006,
                 CorrectedTotalUsedCharge_uAs = 8000000008
             };
-            Assert.True(new MeterPowerCorrectionFile(meter).WritePowCorrMeterFile(data));
+            var writeFile = new MeterPowerCorrectionFile(meter);
+            Assert.True(writeFile.WritePowCorrMeterFile(data));
+            var firstImage = meter.Files[MeterPowerCorrectionFile.StrMeterPowCorrFileName].ToArray();
+            Assert.True(writeFile.WritePowCorrMeterFile(data));
 
             var image = meter.Files[MeterPowerCorrectionFile.StrMeterPowCorrFileName].ToArray();
+            Assert.Equal(firstImage, image);
             Assert.Equal(97, image.Length);
             Assert.Equal(97, BitConverter.ToUInt16(image, 0));
             var crc = BitConverter.ToUInt16(image, 2);
-            image[2] = image[3] = 0;
-            Assert.Equal(Crc16Ccitt.CalculateReversedLsb8408(image), crc);
+            Assert.Equal(Crc16Ccitt.CalculateReversedLsb8408(image[4..]), crc);
 
             var readFile = new MeterPowerCorrectionFile(meter);
             Assert.True(readFile.ReadPowCorrMeterFile());
