@@ -744,12 +744,12 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
             try
             {
                 var subDirectories =Directory.GetDirectories(fwRootPath);
-                // The dots are removed from the release name, and the last directory whose path
-                // contains the result is used. For example "2.1" matches any folder containing
+                // The dots are removed from the release name, and the last directory whose name
+                // contains the result is used. For example "2.1" matches any folder named with
                 // "21".
                 var releaseFolder = releaseName.Replace(".", "");
                 var fwReleaseFolder = "";
-                foreach (var directory in subDirectories.Where(d => d.Contains(releaseFolder)))
+                foreach (var directory in subDirectories.Where(d => Path.GetFileName(d).Contains(releaseFolder)))
                 {
                     fwReleaseFolder = directory;
                 }

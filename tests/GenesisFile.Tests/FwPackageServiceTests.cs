@@ -85,10 +85,12 @@ namespace GenesisFile.Tests
         [Fact]
         public void LocalPackageIsLoadedFromItsReleaseFolder()
         {
-            var root = TestData.NewFolder();
+            // the root's own name holds "22": only the names of its folders count
+            var root = Path.Combine(TestData.NewFolder(), "fw22");
             var release = Path.Combine(root, "release_21");
             Directory.CreateDirectory(release);
             Directory.CreateDirectory(Path.Combine(root, "release_30"));
+            File.WriteAllText(Path.Combine(root, "release_30", "product_3.0.txt"), "");
             File.WriteAllBytes(Path.Combine(release, "app10.bin"), TestData.AppImage(0x10, 0x1111, 1, 5));
             File.WriteAllText(Path.Combine(release, "product_2.1.txt"), "Id 0x10, CRC 0x1111, version 1.05\n");
             File.WriteAllText(Path.Combine(release, "package.json"), "{}");
