@@ -143,6 +143,32 @@ namespace GenesisFile.Tests
         }
 
         [Fact]
+        public void CompareMarksCrcMismatchInvalidImagesAndWaitingUpgrades()
+        {
+            var update = new MeterFwUpdate(null);
+            Assert.False(update.LoadFileApps(new Dictionary<string, List<byte>>
+            {
+                { "a", TestData.AppImage(0x20, 0x1111, 1, 5).ToList() },
+                { "b", TestData.AppImage(0x21, 0x2222, 1, 5, start: "BAD>").ToList() },
+            }));
+            var otherCrc = TestData.App(0x20, "A", true, "1.05", 0x0105, 0x9999);
+            var invalidImage = TestData.App(0x21, "B", true, "1.00", 0x0100);
+            var waiting = TestData.App(0x20, "A", true, "1.00", 0x0100);
+            var waitingWithoutImage = TestData.App(0x22, "C", true, "1.00", 0x0100);
+            waiting.Status = waitingWithoutImage.Status = MeterAppState.FwUpgradeInitialized;
+
+            foreach (var app in new[] { otherCrc, invalidImage, waiting, waitingWithoutImage })
+            {
+                update.CompareMeterAppWithFileApp(app);
+            }
+
+            Assert.Equal(new[] { MeterAppState.UnknownCrc, MeterAppState.InvalidFw, MeterAppState.FwUpgradeInitialized, MeterAppState.Unavailable },
+                new[] { otherCrc.Status, invalidImage.Status, waiting.Status, waitingWithoutImage.Status });
+            Assert.True(otherCrc.Update);
+            Assert.False(invalidImage.Update);
+        }
+
+        [Fact]
         public void ResetAllComparesAgain()
         {
             _update.CompareAllMeterAndFileApps();
