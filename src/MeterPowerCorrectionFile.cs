@@ -163,35 +163,34 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
                     .ToString("yyyy-MM-dd HH:mm:ss 'UTC'", CultureInfo.InvariantCulture);
                 string Version(int index) => $"0x{Value<uint>(index, FwVersionSize):X4}";
                 void Add(string label, object value) => FileContent.Add($"{label}: {value}");
+                // the fields that the production and the field block share
+                void AddBlock(int dateTimeIdx, int timeIdx, int chargeIdx, int radioStateIdx, int pulseAdaptInstalledIdx,
+                    int pulseModeIdx, int pulseSequenceCtrIdx, int pulseEvenDistributionIdx)
+                {
+                    Add(Resources.StrPowCorrDateTime, Date(dateTimeIdx));
+                    Add(Resources.StrPowCorrTime_s, Value<uint>(timeIdx, TimeSize));
+                    Add(Resources.StrPowCorrCharge_uAs, Value<ulong>(chargeIdx, ChargeSize));
+                    Add(Resources.StrPowCorrRadioSystemState, Value<byte>(radioStateIdx, RadioStateSize));
+                    Add(Resources.StrPowCorrPulseAdapterInstallationState,
+                        Value<bool>(pulseAdaptInstalledIdx, PulseAdaptInstalledSize));
+                    Add(Resources.StrPowCorrPulseMode, Value<byte>(pulseModeIdx, PulseModeSize));
+                    Add(Resources.StrPowCorrPulseSequenceCounter, Value<byte>(pulseSequenceCtrIdx, PulseSequenceCtrSize));
+                    Add(Resources.StrPowCorrPulseEvenDistribution,
+                        Value<bool>(pulseEvenDistributionIdx, PulseEvenDistributionSize));
+                }
 
                 FileContent.Clear();
                 FileContent.Add($"{Resources.StrPowCorrFileInfo}: {Value<ushort>(FileLengthIdx, FileLengthSize)} bytes, " +
                                 $"CRC 0x{Value<ushort>(FileCrcIdx, FileCrcSize):X4}");
                 FileContent.Add(Resources.StrPowCorrFactoryValues);
-                Add(Resources.StrPowCorrDateTime, Date(ProdDateTimeIdx));
-                Add(Resources.StrPowCorrTime_s, Value<uint>(ProdTimeIdx, TimeSize));
-                Add(Resources.StrPowCorrCharge_uAs, Value<ulong>(ProdChargeIdx, ChargeSize));
-                Add(Resources.StrPowCorrRadioSystemState, Value<byte>(ProdRadioStateIdx, RadioStateSize));
-                Add(Resources.StrPowCorrPulseAdapterInstallationState,
-                    Value<bool>(ProdPulseAdaptInstalledIdx, PulseAdaptInstalledSize));
-                Add(Resources.StrPowCorrPulseMode, Value<byte>(ProdPulseModeIdx, PulseModeSize));
-                Add(Resources.StrPowCorrPulseSequenceCounter, Value<byte>(ProdPulseSequenceCtrIdx, PulseSequenceCtrSize));
-                Add(Resources.StrPowCorrPulseEvenDistribution,
-                    Value<bool>(ProdPulseEvenDistributionIdx, PulseEvenDistributionSize));
+                AddBlock(ProdDateTimeIdx, ProdTimeIdx, ProdChargeIdx, ProdRadioStateIdx, ProdPulseAdaptInstalledIdx,
+                    ProdPulseModeIdx, ProdPulseSequenceCtrIdx, ProdPulseEvenDistributionIdx);
                 Add(Resources.StrPowCorrInitialBatteryLoad_mAh, Value<ushort>(InitialBatteryLoadIdx, InitialBatteryLoadSize));
                 Add(Resources.StrPowCorrBatteryQuantity, Value<byte>(BatteryQuantityIdx, BatteryQuantitySize));
                 FileContent.Add(Resources.StrPowCorrActualValues);
                 Add(Resources.StrPowCorrOldFwVersion, Version(FieldFwVersionIdx));
-                Add(Resources.StrPowCorrDateTime, Date(FieldDateTimeIdx));
-                Add(Resources.StrPowCorrTime_s, Value<uint>(FieldTimeIdx, TimeSize));
-                Add(Resources.StrPowCorrCharge_uAs, Value<ulong>(FieldChargeIdx, ChargeSize));
-                Add(Resources.StrPowCorrRadioSystemState, Value<byte>(FieldRadioStateIdx, RadioStateSize));
-                Add(Resources.StrPowCorrPulseAdapterInstallationState,
-                    Value<bool>(FieldPulseAdaptInstalledIdx, PulseAdaptInstalledSize));
-                Add(Resources.StrPowCorrPulseMode, Value<byte>(FieldPulseModeIdx, PulseModeSize));
-                Add(Resources.StrPowCorrPulseSequenceCounter, Value<byte>(FieldPulseSequenceCtrIdx, PulseSequenceCtrSize));
-                Add(Resources.StrPowCorrPulseEvenDistribution,
-                    Value<bool>(FieldPulseEvenDistributionIdx, PulseEvenDistributionSize));
+                AddBlock(FieldDateTimeIdx, FieldTimeIdx, FieldChargeIdx, FieldRadioStateIdx, FieldPulseAdaptInstalledIdx,
+                    FieldPulseModeIdx, FieldPulseSequenceCtrIdx, FieldPulseEvenDistributionIdx);
                 Add(Resources.StrPowCorrNewFwVersion, Version(RequiredFwVersionIdx));
                 FileContent.Add(Resources.StrPowCorrCalculation);
                 Add(Resources.StrPowCorrPulseReportLength, Value<uint>(CalcPulseReportLengthIdx, CalcPulseReportLengthSize));
