@@ -174,7 +174,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
 
                 if (writtenBytes != ProcessedBytesCtr || ptrVal != fileOffset + writtenBytes)
                 {
-                    return false;
+                    success = false;
                 }
             }
             OnProcessUpdate?.Invoke(this, new ProcessExecEventArgs("", 0));
@@ -305,7 +305,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
                 success &= (fileSize - 1) == filePos;
             }
 
-            if (success && !_stopProcess)
+            if (success && !_stopProcess && fileSize > 0)
             {
                 _currentGenesis.TransmitProtocol?.SetResponseTimeout(_fileWriteTimeOutMs);
                 CommunicationConfig.RequestRetries = 0;

@@ -402,14 +402,13 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
             get => _stopUpdateProcess;
             set
             {
-                // Both setting true and setting false clear the queued parts, so a reset also
-                // discards partial progress.
+                // A stop clears the queued parts; setting false keeps them for the next download.
                 _stopUpdateProcess = value;
                 if (_meterFile != null)
                 {
                     _meterFile.StopProcess = value;
                 }
-                _remainingFileAppsParts.Clear();
+                if (_stopUpdateProcess) _remainingFileAppsParts.Clear();
                 if (_stopUpdateProcess) _fwUpdateState = FwUpdateState.UpdateFailed;
             }
         }
@@ -470,10 +469,10 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
 
             _fwUpdateState = FwUpdateState.BuildUpgradeControlFile;
             var returnValue = BuildUpgradeCtrlFile();
-            if (!returnValue) return false;
+            if (!returnValue) return ExitPreparation(false);
             _fwUpdateState = FwUpdateState.DownloadUpgradeControlFile;
             returnValue &= DownloadUpgradeCtrlFile();
-            if (!returnValue) return false;
+            if (!returnValue) return ExitPreparation(false);
             _fwUpdateState = FwUpdateState.TriggerUpgrade;
             returnValue &= TriggerUpgrade();
             _fwUpdateState = FwUpdateState.Idle;
@@ -603,6 +602,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
                     break;
                 case FwUpdateState.StartInitial:
                     _updateProcedureRetryCtr = 0;
+                    _upgradeCtrlFile = "";
                     _fwUpdateState = FwUpdateState.EraseTstFile;
                     break;
                 case FwUpdateState.EraseTstFile:
@@ -859,8 +859,8 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
         private static bool CheckFileApp(FileApplications fileApp)
         {
             var binData = fileApp.BinData.ToArray();
-            // These header fields are read before the start marker is checked. An image shorter
-            // than 41 bytes throws here instead of being reported invalid.
+            // An image too short to hold the header fields is invalid.
+            if (binData.Length <= FileAppAppIdIndex) return false;
             fileApp.AppId = binData[FileAppAppIdIndex];
             fileApp.Version = GetFileAppVersion(binData, out fileApp.StrVersion);
             fileApp.Crc = (ushort)(binData[FileAppCrcIndex] + (binData[FileAppCrcIndex + 1] << 8));
@@ -1074,8 +1074,8 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
         /// <returns>True - when the Upgrade Control File holds at least one entry, otherwise False.</returns>
         private bool BuildUpgradeCtrlFile()
         {
-            // The control file is built once and reused on retries. ManualUpdatePreparation and
-            // ResetAll clear it.
+            // The control file is built once and reused on retries. The start of UpdateMeterFw,
+            // ManualUpdatePreparation and ResetAll clear it.
             if (_upgradeCtrlFile != "") return true;
             foreach (var meterApp in _genesisMeter.MeterAppListVersion)
             {
@@ -1258,12 +1258,13 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
                   line.Contains(StrPackageFileAppVersion) && line.Contains(strVersion));
             }
 
-            // First throws when no line matches. In that case this method throws instead of
-            // returning false, and the core revision limits stay unchanged.
-            _strCoreRevisionMinimum = packageFileLines.First(line =>
+            // Without both core revision lines the package is not valid, and the core revision
+            // limits stay unchanged.
+            _strCoreRevisionMinimum = packageFileLines.FirstOrDefault(line =>
               line.Contains(StrCoreRevisionMinId) && line.Contains(StrCoreRevisionCordonelId));
-            _strCoreRevisionMaximum = packageFileLines.First(line =>
+            _strCoreRevisionMaximum = packageFileLines.FirstOrDefault(line =>
               line.Contains(StrCoreRevisionMaxId) && line.Contains(StrCoreRevisionCordonelId));
+            if (_strCoreRevisionMinimum == null || _strCoreRevisionMaximum == null) return false;
             CoreRevisionMinimum = ExtractVersionFromString(_strCoreRevisionMinimum);
             CoreRevisionMaximum = ExtractVersionFromString(_strCoreRevisionMaximum);
 
@@ -1328,13 +1329,15 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
                         elements.AddRange(mainElements.Where(str => !string.IsNullOrEmpty(str)));
 
                         // Each comma-separated element is expected as "label value". An element
-                        // with a single token throws on elements[1], and the catch then drops all
-                        // remaining lines, not just this one.
+                        // without both makes the line invalid.
+                        if (elements.Count < 2)
+                        {
+                            isValid = false;
+                            continue;
+                        }
                         if (elements[0].Equals(StrPackageFileAppId))
                         {
-                            // This is plain assignment, not &=. A valid Id element clears any
-                            // failure recorded by elements earlier in the same line.
-                            isValid = HexStringToInteger(elements[1], ref fileApp.AppId);
+                            isValid &= HexStringToInteger(elements[1], ref fileApp.AppId);
                         }
                         // The Contains match takes both "CRC" and "CRC16" as the 16-bit CRC but
                         // skips "CRC32", so a 32-bit CRC is never parsed into the ushort Crc.
@@ -1351,9 +1354,9 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
                             byte minor = 0x00;
                             var strVersions = elements[1].Split('.');
                             // The two version parts are parsed as hex, not decimal. A version with
-                            // no dot throws on strVersions[1].
+                            // no dot is invalid.
                             isValid &= HexStringToInteger(strVersions[0], ref major);
-                            isValid &= HexStringToInteger(strVersions[1], ref minor);
+                            isValid &= strVersions.Length > 1 && HexStringToInteger(strVersions[1], ref minor);
                             fileApp.StrVersion = GenesisMeter.BuildFwVersion(out fileApp.Version, major, minor);
                             isValid &= !string.IsNullOrEmpty(fileApp.StrVersion);
                         }

@@ -487,6 +487,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
             bool TryEraseAgain;
             do
             {
+                errorInOperation = true;
                 string[] filesToErase =
                 {
                     "1\\mettbl",
@@ -523,8 +524,8 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
                     ReestablishMeterFileSystem();
                 }
 
-                // errorInOperation is true while every erase has succeeded, and false means a
-                // failure. With FileWriteRetries = 1 the loop runs at most twice.
+                // errorInOperation is true while every erase of this pass has succeeded, and false
+                // means a failure. With FileWriteRetries = 1 the loop runs at most twice.
                 TryEraseAgain = !errorInOperation && retryCtr++ < FileWriteRetries;
 
             } while (TryEraseAgain && !StopUpdateProcess);
@@ -545,6 +546,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
             bool TryDownloadLutFilesAgain;
             do
             {
+                errorInOperation = true;
                 string[] filesToOverwrite =
                 {
                     "1\\mettbl",
@@ -601,6 +603,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
             bool TryDownloadLutFilesAgain;
             do
             {
+                errorInOperation = true;
                 string[] filesToVerify =
                 {
                     "1\\mettbl",

@@ -159,7 +159,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
             {
                 if (!SetHashedPwdFile(hashedPwdFile)) return false;
             }
-            if (HashedPasswordFile == null)
+            if (HashedPasswordFile == null || _meterFile == null)
             {
                 return false;
             }

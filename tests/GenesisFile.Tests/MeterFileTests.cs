@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
+using Jaltelio.Common.Hardware.WaterMeter.Genesis.Applications;
 using Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile;
+using Jaltelio.Common.Hardware.WaterMeter.Genesis.Registers;
 using Jaltelio.Common.Hardware.WaterMeter.Genesis.Stubs;
 using Xunit;
 
@@ -83,6 +85,24 @@ namespace GenesisFile.Tests
 
             Assert.True(_meterFile.GetFileSize(FileName, out var size));
             Assert.Equal(300, size);
+
+            Assert.True(_meterFile.UnlockEraseWriteMeterFile(FileName));
+            Assert.True(_meterFile.CreateEmptyMeterFile(FileName));
+            Assert.Empty(_meter.Files[FileName]);
+        }
+
+        [Fact]
+        public void AFailedWriteStillClosesTheFile()
+        {
+            // the second write to FileWrite is the first data block
+            var meter = new RefusingMeter((register, n) => register == Register.Configexchange.FileWrite && n == 2,
+                new List<MeterApplications>());
+            meter.ReLogin();
+            var meterFile = new MeterFile(meter);
+            Assert.True(meterFile.UnlockEraseWriteMeterFile(FileName));
+
+            Assert.False(meterFile.WriteMeterFile(FileName, TestData.Table(200)));
+            Assert.Equal(1, meter.Written.Count(register => register == Register.Configexchange.FileClose));
         }
 
         [Fact]

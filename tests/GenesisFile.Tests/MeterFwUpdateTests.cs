@@ -26,20 +26,6 @@ namespace GenesisFile.Tests
         private MeterFwUpdate _update;
         private readonly List<string> _operations = new List<string>();
 
-        /// <summary>
-        /// A meter that refuses the upgrade trigger.
-        /// </summary>
-        private class TriggerRefusingMeter : SimulatedGenesisMeter
-        {
-            public TriggerRefusingMeter(List<MeterApplications> apps) : base("PCB-0003", apps) { }
-
-            public override bool WriteRegister<T>(string register, T value, bool logErrors = true, bool checkAck = true,
-                int? retries = null)
-            {
-                return register != Register.System.TriggerFwUpgrade && base.WriteRegister(register, value, logErrors, checkAck, retries);
-            }
-        }
-
         private static List<MeterApplications> Apps()
         {
             return new List<MeterApplications>
@@ -106,7 +92,7 @@ namespace GenesisFile.Tests
         [Fact]
         public void UpdateFailsWhenTheMeterRefusesTheTrigger()
         {
-            Load(new TriggerRefusingMeter(Apps()));
+            Load(new RefusingMeter((register, n) => register == Register.System.TriggerFwUpgrade, Apps()));
             _update.CompareAllMeterAndFileApps();
 
             Assert.False(_update.UpdateMeterFw());
@@ -123,6 +109,32 @@ namespace GenesisFile.Tests
             Assert.True(_update.ManualTriggerUpgrade());
 
             AssertUpdated();
+        }
+
+        [Fact]
+        public void RemainingPartsAreDownloadedAfterAFailedDownload()
+        {
+            // the first write to FileWrite asks to write SYSTEM's first part
+            Load(new RefusingMeter((register, n) => register == Register.Configexchange.FileWrite && n == 1, Apps()));
+            _update.CompareAllMeterAndFileApps();
+            Assert.False(_update.ManualDownloadAllFileApps());
+
+            Assert.True(_update.ManualDownloadRemainingFileAppsParts());
+            Assert.Equal(Images[0x10], _meter.Files[@"1\upg10"]);
+        }
+
+        [Fact]
+        public void ASecondUpdateWritesItsOwnControlFile()
+        {
+            _update.CompareAllMeterAndFileApps();
+            Assert.True(_update.UpdateMeterFw());
+            var images = Images.ToDictionary(image => $"app{image.Key:X2}.bin", image => image.Value.ToList());
+            images["app11.bin"] = TestData.AppImage(0x11, 0x2323, 2, 2, 300).ToList();
+            Assert.True(_update.LoadFileApps(images));
+            _update.CompareAllMeterAndFileApps();
+
+            Assert.True(_update.UpdateMeterFw());
+            Assert.Equal("11:\r", Encoding.ASCII.GetString(_meter.Files[MeterFwUpdate.StrUpgradeCtrlFileName].ToArray()));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Jaltelio.Common.Hardware.WaterMeter.Genesis.Applications;
 using Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile;
 using Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile.Consts;
 using Jaltelio.Common.Hardware.WaterMeter.Genesis.Registers;
@@ -50,11 +51,15 @@ namespace GenesisFile.Tests
             { Register.Sensusradio.WakeupInterval, new byte[] { 60 } },
         };
 
+        private static List<MeterApplications> Apps()
+        {
+            return new[] { "GENESISFLOW", "METROLOGYASST", "SENSUSRADIO" }
+                .Select((name, i) => TestData.App((byte)(i + 1), name, true)).ToList();
+        }
+
         private static SimulatedGenesisMeter Meter()
         {
-            var apps = new[] { "GENESISFLOW", "METROLOGYASST", "SENSUSRADIO" }
-                .Select((name, i) => TestData.App((byte)(i + 1), name, true)).ToList();
-            return new SimulatedGenesisMeter("PCB-0002", apps, StartValues);
+            return new SimulatedGenesisMeter("PCB-0002", Apps(), StartValues);
         }
 
         private static MeterLutUpdate LoadedUpdate(SimulatedGenesisMeter meter, List<byte> lutFile)
@@ -85,6 +90,24 @@ namespace GenesisFile.Tests
             Assert.All(StartValues, register => Assert.Equal(register.Value, meter.Registers[register.Key]));
             Assert.False(meter.IsLoggedOn);
             Assert.Equal(LutUpdateStateInfo.GetTextFromState(LutUpdateState.Idle), update.GetLutUpdateStateOperation());
+        }
+
+        [Theory]
+        [InlineData(Register.Configexchange.FileWrite, 1, 1)] // the first slot's first write
+        [InlineData(Register.Configexchange.FileOpen, 3, 5)] // each try to open the first slot for its first verify
+        public void AFailedSlotIsRetriedWithinItsStep(string register, int first, int last)
+        {
+            var meter = new RefusingMeter((r, n) => r == register && n >= first && n <= last, Apps(), StartValues);
+            var lutFile = TestData.LutFile(TestData.Table(200));
+            var update = LoadedUpdate(meter, lutFile);
+            var messages = new List<string>();
+            update.OnProcessUpdate += (sender, e) => messages.Add(e.Operation);
+
+            Assert.True(update.UpdateMeterLut());
+
+            Assert.Equal(lutFile, meter.Files[Slot]);
+            // the step's own retry succeeds, so the whole update is not repeated
+            Assert.Single(messages, $"{Slot} successfully written");
         }
 
         [Fact]

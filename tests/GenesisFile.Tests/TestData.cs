@@ -69,4 +69,28 @@ namespace GenesisFile.Tests
             return new SimulatedGenesisMeter("PCB-0001", apps.ToList());
         }
     }
+
+    /// <summary>
+    /// A meter that refuses the writes its rule names: the rule gets the register and which write
+    /// to that register it is (1, 2, ...). Written keeps every register written, in order.
+    /// </summary>
+    internal class RefusingMeter : SimulatedGenesisMeter
+    {
+        private readonly Func<string, int, bool> _refuse;
+        public List<string> Written { get; } = new List<string>();
+
+        public RefusingMeter(Func<string, int, bool> refuse, List<MeterApplications> apps,
+            Dictionary<string, byte[]> registers = null) : base("PCB-0003", apps, registers)
+        {
+            _refuse = refuse;
+        }
+
+        public override bool WriteRegister<T>(string register, T value, bool logErrors = true, bool checkAck = true,
+            int? retries = null)
+        {
+            Written.Add(register);
+            return !_refuse(register, Written.Count(r => r == register)) &&
+                   base.WriteRegister(register, value, logErrors, checkAck, retries);
+        }
+    }
 }
