@@ -311,12 +311,12 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
                 CommunicationConfig.RequestRetries = 0;
                 var buildRpcInt32 = BuildRpcInt32(1, 1, _filePointer);
                 success = _currentGenesis.WriteRegister(Register.Configexchange.FileWrite, buildRpcInt32);
-                success &= _currentGenesis.WriteRegister(Register.Configexchange.FileWrite, (int)255); 
+                success &= _currentGenesis.WriteRegister(Register.Configexchange.FileWrite, 255); 
 
                 var writtenBytes = 0;
                 if (success)
                 {
-                    var dataLength = RegisterConverter.ByteArrayToValue<int>(_currentGenesis.ReadRegister(Register.Configexchange.FileWrite));
+                    _currentGenesis.ReadRegister(Register.Configexchange.FileWrite);
                     ReadFilePointerOffset(out writtenBytes);
                 }
                 _currentGenesis.TransmitProtocol?.SetDefaultResponseTimeout();
@@ -333,14 +333,12 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
 
         public bool GetFileSize(string fileName, out int fileSize)
         {
-            var opened = false;
             fileSize = 0;
 
             if (_currentGenesis == null || !_currentGenesis.IsLoggedOn) return false;
 
             if (!fileName.Contains(StringDelimiter)) fileName += StringDelimiter;
-            opened = OpenMeterFile(fileName, StrOpenFileReadOnlyMode);
-            if (!opened) return false;
+            if (!OpenMeterFile(fileName, StrOpenFileReadOnlyMode)) return false;
 
             var success = SetFilePointerOffset(FSeekStartOfFile, FSeekEndOfFile);
             success &= ReadFilePointerOffset(out fileSize);
@@ -365,9 +363,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
             if (_currentGenesis == null || !_currentGenesis.IsLoggedOn) return false;
 
             if (!fileName.Contains(StringDelimiter)) fileName += StringDelimiter;
-            var readBackData = new List<byte>();
-
-            var readableData = ReadMeterFile(fileName, out readBackData);
+            var readableData = ReadMeterFile(fileName, out var readBackData);
             if (!readableData || readBackData == null || readBackData.Count == 0) return false;
             if (readBackData.Count < dataBytes.Length) return false;
 
@@ -488,7 +484,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
                 success &= RegisterConverter.ByteArrayToValue<int>(_currentGenesis.ReadRegister(Register.Configexchange.FileClose)) == 0;
             }
             while (!success && retries++ < CommandWriteRetries);
-            CommunicationConfig.RequestRetries = 2;
+            CommunicationConfig.RequestRetries = CommandWriteRetries;
 
             return success;
         }
