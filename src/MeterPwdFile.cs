@@ -29,7 +29,6 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
         private bool SetHashedPwdFile(byte[] hashedPwdFile)
         {
             if (FilePasswordsHashesLength != hashedPwdFile.Length) return false;
-            HashedPasswordFile = new byte[hashedPwdFile.Length];
             HashedPasswordFile = hashedPwdFile;
             return true;
         }
@@ -57,24 +56,21 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
             }
 
             var passwordHashes = new List<byte>();
-            byte[] passwordHash;
             foreach (var password in passwords)
             {
                 using (var sha = new SHA1Managed())
                 {
-                    passwordHash = sha.ComputeHash(password);
-                    passwordHashes.AddRange(passwordHash.ToList());
+                    passwordHashes.AddRange(sha.ComputeHash(password));
                 }
             }
-            if (passwordHashes.ToArray().Length != FilePasswordsHashesLength)
+            if (passwordHashes.Count != FilePasswordsHashesLength)
             {
                 throw new ApplicationException("Generated password file is out of range! " +
                     string.Format("Expected: {0}, ", FilePasswordsHashesLength) +
-                    string.Format("Transmitted: {0}", passwordHashes.ToArray().Length));
+                    string.Format("Transmitted: {0}", passwordHashes.Count));
             }
             HashedPasswordFile = passwordHashes.ToArray();
-            var success = true;
-            return success;
+            return true;
         }
 
         public bool CheckHashedPwdFile(byte[] pwdFile, string skeletonKey, string pwdLevel8)
