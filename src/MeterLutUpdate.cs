@@ -396,7 +396,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
 
                         // Store new calibration in calibration backup
                         _actualOperation = "Store calibration to meter";
-                        returnValue = _genesisMeter.WriteRegister(Register.Genesisflow.StoreCalibration, (int)1, true, false, 4);
+                        returnValue = _genesisMeter.WriteRegister(Register.Genesisflow.StoreCalibration, 1, true, false, 4);
                         if (!returnValue)
                         {
                             ErrorMessage = "Meter store calibration failed!";
@@ -600,7 +600,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
             _genesisMeter.TransmitProtocol.SetResponseTimeout(1000);
 
             bool errorInOperation = true;
-            bool TryDownloadLutFilesAgain;
+            bool TryCompareLutFilesAgain;
             do
             {
                 errorInOperation = true;
@@ -633,8 +633,8 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
                     ReestablishMeterFileSystem();
                 }
                 // With FileWriteRetries = 1 both slots are verified at most twice.
-                TryDownloadLutFilesAgain = !errorInOperation && retryCtr++ < FileWriteRetries;
-            } while (TryDownloadLutFilesAgain && !StopUpdateProcess);
+                TryCompareLutFilesAgain = !errorInOperation && retryCtr++ < FileWriteRetries;
+            } while (TryCompareLutFilesAgain && !StopUpdateProcess);
             
             _genesisMeter.TransmitProtocol.SetDefaultResponseTimeout();
             return !StopUpdateProcess && errorInOperation;
