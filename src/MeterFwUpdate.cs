@@ -159,16 +159,15 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
             }
             if (updateDisplayCode)
             {
-                // The variable holds whether a session was already open. The method logs out only
-                // when it was not.
-                var wasLoggedOut = _genesisMeter.IsLoggedOn;
+                // The method logs out only when no session was open before.
+                var wasLoggedOn = _genesisMeter.IsLoggedOn;
                 _genesisMeter.ReLogin();
                 var isOK = _genesisMeter.MeterAppListVersion.All(meterApp =>
                     meterApp.Status == MeterAppState.Ok || meterApp.Status == MeterAppState.Unavailable);
 
                 _genesisMeter.SetProcessState(
                     isOK ? DisplayCodes.GreenMaxVisible : DisplayCodes.GreenMinEnergizedBlackMax, false);
-                if (!wasLoggedOut) _genesisMeter.Logout();
+                if (!wasLoggedOn) _genesisMeter.Logout();
             }
         }
 
@@ -720,9 +719,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
                 foreach (var filePathName in filePathNames.Where(f => !f.Contains(".json")))
                 {
                     var part = new Files.Fw.FilePart { FileName = Path.GetFileName(filePathName) };
-                    var binData = new List<byte>(File.ReadAllBytes(filePathName));
-                    part.FileContent = new byte[binData.Count];
-                    part.FileContent = binData.ToArray();
+                    part.FileContent = File.ReadAllBytes(filePathName);
                     fwUpdatePackage.Add(part);
                 }
 
@@ -916,15 +913,12 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
                 parts++;
             }
 
-            var singleFileD = new List<byte>();
             for (var i = 0; i < parts; i++)
             {
-                singleFileD.Clear();
                 var offset = i * MaxPartialFileDataSize;
                 var size = (offset + MaxPartialFileDataSize) > binData.Count
                    ? (binData.Count - offset)
                    : MaxPartialFileDataSize;
-                singleFileD.AddRange(binData.GetRange(offset, size));
                 var newFileApp = new FileApplications("")
                 {
                     AppName = fileApp.AppName,
@@ -936,7 +930,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
                     Part = i + 1,
                     Parts = parts
                 };
-                newFileApp.BinData.AddRange(singleFileD);
+                newFileApp.BinData.AddRange(binData.GetRange(offset, size));
                 _remainingFileAppsParts.Add(newFileApp);
             }
         }
@@ -1091,7 +1085,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
                     _upgradeCtrlFile += $"{meterApp.AppId:X2}" + StrEraseAppCtrlFilePost;
                 }
             }
-            return !(_upgradeCtrlFile == "");
+            return _upgradeCtrlFile != "";
         }
 
         /// <summary>
@@ -1278,7 +1272,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
             var t = typeof(T);
 
             // Replace all characters except the predefined
-            var replace = Regex.Replace((hexString), "[^0-9,A-F,a-f]", "");
+            var replace = Regex.Replace(hexString, "[^0-9,A-F,a-f]", "");
 
             // A ulong target is parsed separately because hex values above long.MaxValue would not
             // fit in long.
@@ -1459,8 +1453,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
                 minorVersion = int.Parse(majorMinorArray[index]);
             }
 
-            var version = majorVersion * MajorMultiply + minorVersion;
-            return version;
+            return majorVersion * MajorMultiply + minorVersion;
         }
     }
 }
