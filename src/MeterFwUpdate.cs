@@ -407,8 +407,11 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
                 {
                     _meterFile.StopProcess = value;
                 }
-                if (_stopUpdateProcess) _remainingFileAppsParts.Clear();
-                if (_stopUpdateProcess) _fwUpdateState = FwUpdateState.UpdateFailed;
+                if (_stopUpdateProcess)
+                {
+                    _remainingFileAppsParts.Clear();
+                    _fwUpdateState = FwUpdateState.UpdateFailed;
+                }
             }
         }
 

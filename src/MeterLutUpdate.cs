@@ -483,7 +483,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
             // the loop.
             _genesisMeter.TransmitProtocol.SetResponseTimeout(10000);
 
-            bool errorInOperation = true;
+            bool errorInOperation;
             bool TryEraseAgain;
             do
             {
@@ -542,7 +542,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
             // Set response timeout to meter lower since bytes begin written to memory after ack only
             _genesisMeter.TransmitProtocol.SetResponseTimeout(1000);
 
-            bool errorInOperation = true;
+            bool errorInOperation;
             bool TryDownloadLutFilesAgain;
             do
             {
@@ -599,7 +599,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisFile
             // Set response timeout to meter lower since bytes begin written to memory after ack only
             _genesisMeter.TransmitProtocol.SetResponseTimeout(1000);
 
-            bool errorInOperation = true;
+            bool errorInOperation;
             bool TryCompareLutFilesAgain;
             do
             {
